@@ -1,0 +1,14 @@
+using Autofac;
+
+namespace Plugin
+{
+    public static class PluginContext
+    {
+        public static IContainer Container { get; private set; }
+
+        public static void SetContainer(IContainer сontainer)
+        {
+            Container = сontainer;
+        }
+    }
+}
