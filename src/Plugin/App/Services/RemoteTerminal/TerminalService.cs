@@ -113,7 +113,7 @@ namespace Plugin.App.Services.RemoteTerminal
                 Result = result
             };
 
-            var requestUri = $"http://203.0.113.10:5341/api/v1/tasks/{taskId}";
+            var requestUri = $"{_constantsService.RemoteTerminalUrl}/api/v1/tasks/{taskId}";
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Put, requestUri))
             using (var content = new StringContent(body.ToJson(Formatting.Indented), null, "application/json"))
@@ -451,7 +451,7 @@ namespace Plugin.App.Services.RemoteTerminal
             var connectBody = new ConnectBody {Attributes = GetUpdateAttributes()};
 
 
-            var requestUri = $"http://203.0.113.10:5341/api/v1/terminals/{terminalId}/components/{componentName}/сonnect";
+            var requestUri = $"{_constantsService.RemoteTerminalUrl}/api/v1/terminals/{terminalId}/components/{componentName}/сonnect";
 
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Put, requestUri))

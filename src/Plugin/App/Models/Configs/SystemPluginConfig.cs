@@ -1,0 +1,7 @@
+namespace Plugin.App.Models.Configs
+{
+    public class SystemPluginConfig
+    {
+        public string OrganizationKey { get; set; }
+    }
+}
