@@ -32,17 +32,18 @@ namespace Plugin.Sdk.Services
 
         public T Get()
         {
-            return _appCache.GetOrAdd(ConfigFileName, () => Read(ConfigFileName) ?? Read(BaseConfigFileName) ?? GetDefaultConfig());
+            return _appCache.GetOrAdd(GetPath(ConfigFileName), () => Read(ConfigFileName) ?? Read(BaseConfigFileName) ?? GetDefaultConfig());
         }
 
         public void Save(T config)
         {
-            using (var stream = File.Create(GetPath(ConfigFileName)))
+            var path = GetPath(ConfigFileName);
+            using (var stream = File.Create(path))
             {
                 _serializer.Serialize(stream, config);
             }
 
-            _appCache.Add(ConfigFileName, config);
+            _appCache.Add(path, config);
         }
 
         private T Read(string fileName)
