@@ -1,3 +1,4 @@
+// Stand-in for iikoFront (see Host.cs): starts the plug-in and stops it at Enter or at the end of the input.
 using System;
 
 using var host = new FrontHost.Host();

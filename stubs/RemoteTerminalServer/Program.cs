@@ -1,3 +1,4 @@
+// Stand-in for the vendor's remote terminal server (see Server.cs), on REMOTE_TERMINAL_URL.
 using System;
 
 var url = Environment.GetEnvironmentVariable("REMOTE_TERMINAL_URL") ?? "http://127.0.0.1:5341";

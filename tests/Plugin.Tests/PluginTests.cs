@@ -63,7 +63,26 @@ namespace Plugin.Tests
             Assert.True(subscription.IsDisposed);
             Assert.Contains("Host log INFO: Plugin stopped.", host.Lines);
             Assert.DoesNotContain(host.Lines, line => line.StartsWith("Host log ERROR"));
+            WaitFor($"elk Information Plugin started fields {{\"OrganizationKey\":\"{host.Terminal.Id}\"}}");
             WaitFor($"elk Information Plugin stopped fields {{\"OrganizationKey\":\"{host.Terminal.Id}\"}}");
+        }
+
+        [Fact]
+        public void ErrorAtStartLandsInTheHostLog()
+        {
+            Environment.SetEnvironmentVariable("ELK_URL", "not an address");
+            try
+            {
+                using (var host = new Host { ConfigsDirectory = Directory.CreateTempSubdirectory().FullName })
+                {
+                    host.Start();
+                    Assert.Contains(host.Lines, line => line.StartsWith("Host log ERROR") && line.Contains("Invalid URI"));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ELK_URL", Url);
+            }
         }
 
         [Fact]
