@@ -5,7 +5,7 @@ using Serilog.Events;
 
 namespace Plugin.Sdk.Logging
 {
-    /// <summary>Hands Serilog's events to Sentry; the options carry the DSN, the release and the tags.</summary>
+    /// <summary>Hands Serilog's events (warnings and errors) to Sentry; the options carry the DSN, the release and the tags.</summary>
     public sealed class SentrySink : ILogEventSink, IDisposable
     {
         private readonly SentryClient _client;
@@ -22,8 +22,7 @@ namespace Plugin.Sdk.Logging
                 Message = logEvent.RenderMessage(),
                 Level = logEvent.Level == LogEventLevel.Fatal ? SentryLevel.Fatal
                     : logEvent.Level == LogEventLevel.Error ? SentryLevel.Error
-                    : logEvent.Level == LogEventLevel.Warning ? SentryLevel.Warning
-                    : SentryLevel.Info
+                    : SentryLevel.Warning
             });
         }
 
