@@ -36,7 +36,7 @@ namespace RemoteTerminalServer
                 context.Response.Headers["X-Elastic-Product"] = "Elasticsearch";
                 return next(context);
             });
-            App.MapPut(Component + "/сonnect", async (string terminalId, string component, HttpRequest request) =>
+            App.MapPut(Component + "/connect", async (string terminalId, string component, HttpRequest request) =>
             {
                 var attributes = (await ReadJson(request))["attributes"].AsArray();
                 _print($"connect {terminalId}-{component}: " + string.Join(", ", attributes.Select(a => $"{a["key"]}={a["value"]}")));

@@ -160,6 +160,17 @@ namespace Plugin.Tests
                 WaitFor($"task {unknown} Failed", "The parameter has an invalid value:");
                 WaitFor($"task {unreadable} Failed", "JsonSerializationException");
                 Assert.DoesNotContain(host.Lines, line => line.EndsWith("Hello"));
+
+                Environment.SetEnvironmentVariable("REMOTE_TERMINAL_URL", "http://127.0.0.1:1");
+                try
+                {
+                    CreateTask(host, "\"not a payload\"");
+                    WaitFor("sentry error ", "(127.0.0.1:1)");
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("REMOTE_TERMINAL_URL", Url);
+                }
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reactive.Disposables;
 using Autofac;
+using Autofac.Core;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 
@@ -18,8 +19,11 @@ namespace Plugin.Sdk.Extensions.Container
         public static IContainer CreateAllWithPrecreationAttribute(this IContainer container)
         {
             var types = container.ComponentRegistry.Registrations
-                .Select(registration => registration.Activator.LimitType)
-                .Where(type => type.IsDefined(typeof(PrecreationAttribute), false))
+                .Where(registration => registration.Activator.LimitType.IsDefined(typeof(PrecreationAttribute), false))
+                .Select(registration => registration.Services.OfType<TypedService>()
+                    .Select(service => service.ServiceType)
+                    .OrderBy(type => type != registration.Activator.LimitType)
+                    .First())
                 .Distinct()
                 .ToList();
             foreach (var type in types)

@@ -9,7 +9,7 @@ namespace Plugin.App.Services
         public const string Version = "0.2.1.20";
         public int PluginLicenseModuleId => PluginLicense;
 
-        public string IikoUserPin => "000000";
+        public string IikoUserPin => Setting("IIKO_USER_PIN", "000000");
 
         public string ReleaseVersion => Version;
         public string RemoteTerminalUrl => Setting("REMOTE_TERMINAL_URL", "http://203.0.113.10:5341");

@@ -100,7 +100,14 @@ namespace Plugin.App.Services.RemoteTerminal
                     catch (Exception e)
                     {
                         _logger.Error(e, e.Message);
-                        await TaskCompleteAsync(id, TerminalTaskStatus.Failed, e);
+                        try
+                        {
+                            await TaskCompleteAsync(id, TerminalTaskStatus.Failed, e);
+                        }
+                        catch (Exception exception)
+                        {
+                            _logger.Error(exception, exception.Message);
+                        }
                     }
                 });
         }
@@ -451,7 +458,7 @@ namespace Plugin.App.Services.RemoteTerminal
             var connectBody = new ConnectBody {Attributes = GetUpdateAttributes()};
 
 
-            var requestUri = $"{_constantsService.RemoteTerminalUrl}/api/v1/terminals/{terminalId}/components/{componentName}/сonnect";
+            var requestUri = $"{_constantsService.RemoteTerminalUrl}/api/v1/terminals/{terminalId}/components/{componentName}/connect";
 
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Put, requestUri))
